@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Midas;
 using System.ServiceModel;
@@ -30,6 +31,7 @@ namespace KNmTidonBD
         #region IAppServer Members
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
+            Stopwatch inicio = Stopwatch.StartNew();
             try
             {
                 object returnValue = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -60,8 +62,16 @@ namespace KNmTidonBD
 
                 return returnValue;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
+                // A timeout that took the whole operation time may come after the server applied
+                // the delta, so it is not sent again. One that comes sooner is a lost connection
+                // (Mono reports it so) and is retried like one.
+                if (inicio.Elapsed >= ((IContextChannel)com).OperationTimeout)
+                {
+                    throw new COMException(ex.GetType().FullName + Message);
+                }
+
                 InicializaServer();
                 object returnValue = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (returnValue == null)
@@ -328,8 +338,11 @@ namespace KNmTidonBD
             g_valueA = valueA;
             g_valueB = valueB;
 
-            // Assigning a new channel drops the reference to the previous one without closing it.
-            // Dispose only closes the channel held at that moment.
+            // The previous channel is aborted before it is replaced, so its connection is released.
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<KNmTidonBD.ServiceReference.ITidonService>(valueA, valueB).Channel;
 
         }
@@ -560,6 +573,7 @@ namespace KNmTidonBD
 
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
+            Stopwatch inicio = Stopwatch.StartNew();
             try
             {
                 object[] p_datain = (object[])pDataIN;
@@ -589,8 +603,16 @@ namespace KNmTidonBD
                 pDataOUT = p_dataout;
                 return returnValue;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
+                // A timeout that took the whole operation time may come after the server ran the
+                // statement, so it is not sent again. One that comes sooner is a lost connection
+                // (Mono reports it so) and is retried like one.
+                if (inicio.Elapsed >= ((IContextChannel)com).OperationTimeout)
+                {
+                    throw new COMException(ex.GetType().FullName + "  " + Message);
+                }
+
                 InicializaServer();
                 object[] p_datain = (object[])pDataIN;
 

@@ -25,6 +25,12 @@ namespace TidonServer
         public static readonly List<string> Salidas = new List<string>();
         public static readonly List<object[]> Empresas = new List<object[]>();
 
+        /// <summary>
+        /// Milliseconds that AS_ApplyUpdates and EjecutarSQL wait, after doing their work, before
+        /// they answer.
+        /// </summary>
+        public static int Demora;
+
         private string usuario;
 
         public static void Main(string[] args)
@@ -85,6 +91,7 @@ namespace TidonServer
                 Provider(ProviderName).AddRange(((object[])Delta).Cast<object[]>());
             }
             ErrorCount = 0;
+            Thread.Sleep(Demora);
             return null;
         }
 
@@ -197,6 +204,7 @@ namespace TidonServer
             }
             pDataOUT = pDataIN;
             pStError = "";
+            Thread.Sleep(Demora);
             return 0;
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using KNmTidonBD;
@@ -278,8 +279,28 @@ namespace KNmTidonBD.Tests
             Assert.Throws<COMException>(() => execute.GenerarRMT(new object[] { "a" }));
         }
 
+        [Fact]
+        public void UpdatesThatTimeOut_AreNotSentAgain()
+        {
+            KNmTidon tidon = servidor.Conectar("ana");
+            FieldInfo canal = typeof(KNmTidon).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
+            ((IContextChannel)canal.GetValue(tidon)).OperationTimeout = TimeSpan.FromMilliseconds(500);
+            Server.Demora = 2000;
+            int numero;
+            Assert.Throws<COMException>(() => tidon.AS_ApplyUpdates("demora", new object[] { new object[] { 1 } }, 0, out numero, ref owner));
+            tidon = servidor.Conectar("ana");
+            ((IContextChannel)canal.GetValue(tidon)).OperationTimeout = TimeSpan.FromMilliseconds(500);
+            object datos;
+            string error;
+            Assert.Throws<COMException>(() => tidon.EjecutarSQL(new object[] { "update" }, out datos, out error));
+            Server.Demora = 0;
+            object parametros = DBNull.Value;
+            Assert.Single((object[])tidon.AS_GetRecords("demora", -1, out numero, 0, null, ref parametros, ref owner));
+        }
+
         public void Dispose()
         {
+            Server.Demora = 0;
             servidor.Dispose();
         }
     }
