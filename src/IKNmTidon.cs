@@ -14,7 +14,7 @@ namespace KNmTidonBD
 		/// Must be called before any other member. The values are kept so a dropped connection can
 		/// be rebuilt.
 		/// </summary>
-		void Set_Appserver(string valueA, string valueB);
+		void Set_Appserver(string host, string port);
 
 		int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 

@@ -25,8 +25,8 @@ namespace KNmTidonBD
         private object g_data_out;
         private string g_Txterror;
 
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         #region IAppServer Members
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
@@ -325,7 +325,7 @@ namespace KNmTidonBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             //Sincronizar la sesion con el Servidor
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
@@ -333,17 +333,17 @@ namespace KNmTidonBD
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
 
             // The previous channel is aborted before it is replaced, so its connection is released.
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<KNmTidonBD.ServiceReference.ITidonService>(valueA, valueB).Channel;
+            com = new ServiceWrapper<KNmTidonBD.ServiceReference.ITidonService>(host, port).Channel;
 
         }
 

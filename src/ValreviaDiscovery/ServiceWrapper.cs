@@ -8,18 +8,18 @@ using System.ServiceModel.Description;
 namespace ValreviaDiscovery
 {
     /// <summary>
-    /// Opens channels of contract T to the application server at net.tcp://valueA:valueB/.
+    /// Opens channels of contract T to the application server at net.tcp://host:port/.
     /// </summary>
     public class ServiceWrapper<T>
     {
         private ChannelFactory<T> factory;
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             // Text encoding over TCP keeps the session the contract requires; Mono's binary
             // encoder fails as a client.
             factory = new ChannelFactory<T>(new CustomBinding(new TextMessageEncodingBindingElement(), new TcpTransportBindingElement()),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/"));
+                new EndpointAddress("net.tcp://" + host + ":" + port + "/"));
             ObjectArraySerializer.Apply(factory.Endpoint.Contract);
         }
 
