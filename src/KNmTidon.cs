@@ -69,7 +69,7 @@ namespace KNmTidonBD
                 // (Mono reports it so) and is retried like one.
                 if (inicio.Elapsed >= ((IContextChannel)com).OperationTimeout)
                 {
-                    throw new COMException(ex.GetType().FullName + Message);
+                    throw new COMException(ex.GetType().FullName + MensajeInactividad);
                 }
 
                 InicializaServer();
@@ -186,7 +186,7 @@ namespace KNmTidonBD
             {
                 // Timeouts are not retried here. The fixed inactivity message is reported instead
                 // of the exception text.
-                throw new COMException(ex.GetType().FullName + Message);
+                throw new COMException(ex.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -213,7 +213,7 @@ namespace KNmTidonBD
             }
             catch (TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + Message);
+                throw new COMException(ex.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -239,7 +239,7 @@ namespace KNmTidonBD
             }
             catch (TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + Message);
+                throw new COMException(ex.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -265,7 +265,7 @@ namespace KNmTidonBD
             }
             catch (TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + Message);
+                throw new COMException(ex.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -293,7 +293,7 @@ namespace KNmTidonBD
             }
             catch (TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + Message);
+                throw new COMException(ex.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -310,7 +310,7 @@ namespace KNmTidonBD
         /// Text used in place of the exception message when a timeout or lost connection is
         /// reported, telling the user to sign in again.
         /// </summary>
-        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private string MensajeInactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public KNmTidon()
         {
@@ -421,11 +421,11 @@ namespace KNmTidonBD
             {
                 // Generic never reconnects. A lost connection is reported with the inactivity
                 // message.
-                throw new COMException(ex.GetType().FullName + Message);
+                throw new COMException(ex.GetType().FullName + MensajeInactividad);
             }
             catch (TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + Message);
+                throw new COMException(ex.GetType().FullName + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -446,11 +446,11 @@ namespace KNmTidonBD
             }
             catch (CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -470,11 +470,11 @@ namespace KNmTidonBD
             }
             catch (CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -502,11 +502,11 @@ namespace KNmTidonBD
             }
             catch (CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -532,11 +532,11 @@ namespace KNmTidonBD
             }
             catch (CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -559,11 +559,11 @@ namespace KNmTidonBD
             }
             catch (CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception ex)
             {
@@ -610,7 +610,7 @@ namespace KNmTidonBD
                 // (Mono reports it so) and is retried like one.
                 if (inicio.Elapsed >= ((IContextChannel)com).OperationTimeout)
                 {
-                    throw new COMException(ex.GetType().FullName + "  " + Message);
+                    throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
                 }
 
                 InicializaServer();
