@@ -521,9 +521,7 @@ namespace KNmTidonBD
             {
                 object[] p_dataIN = (object[])pDataIN;
 
-                int returnValue = com.GenerarRMT(p_dataIN);
-
-                return returnValue;
+                return com.GenerarRMT(p_dataIN);
 
             }
             catch (FaultException ex)
@@ -550,7 +548,7 @@ namespace KNmTidonBD
             {
                 object[] p_dataIN = (object[])pDataIN;
 
-                 com.AsignaEmpresa(p_dataIN);
+                com.AsignaEmpresa(p_dataIN);
 
             }
             catch (FaultException ex)
@@ -630,8 +628,7 @@ namespace KNmTidonBD
         }
 
         /// <summary>
-        /// Nothing subscribes this handler in the code shown, so faults are noticed only when a
-        /// call throws.
+        /// Nothing subscribes this handler, so faults are noticed only when a call throws.
         /// </summary>
         private void OnChannelFaulted(object sender, EventArgs e)
         {
