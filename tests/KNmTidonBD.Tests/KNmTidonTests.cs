@@ -55,15 +55,18 @@ namespace KNmTidonBD.Tests
         }
     }
 
-    public class KNmTidonTests : IClassFixture<Servidor>, IDisposable
+    public class KNmTidonTests : IDisposable
     {
-        private readonly Servidor servidor;
+        /// <summary>
+        /// A server per test: Mono's listener can lose a connection that comes while an earlier
+        /// session of the same host is closing, and the client then waits for ever.
+        /// </summary>
+        private readonly Servidor servidor = new Servidor();
         private readonly KNmTidon tidon;
         private object owner;
 
-        public KNmTidonTests(Servidor servidor)
+        public KNmTidonTests()
         {
-            this.servidor = servidor;
             tidon = servidor.Conectar("ana");
         }
 
@@ -73,6 +76,7 @@ namespace KNmTidonBD.Tests
         public void Dispose()
         {
             tidon.Dispose();
+            servidor.Dispose();
         }
 
         private static object[] DosFilas()
