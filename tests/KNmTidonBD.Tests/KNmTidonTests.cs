@@ -71,7 +71,7 @@ namespace KNmTidonBD.Tests
         }
 
         /// <summary>
-        /// Each test closes its session: the server serves only so many at once.
+        /// Each test closes its session and stops its server.
         /// </summary>
         public void Dispose()
         {
